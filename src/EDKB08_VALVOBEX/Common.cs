@@ -237,7 +237,7 @@ public class Common
             ReplaceXMLBlanks(sPfad + sDateiname, sZielPfad + ind2);
             var Col_xml = new Collection();
             string image;
-            image = Strings.Left(sDateiname, Strings.Len(sDateiname) - Strings.Len(m_param_DateiEndung_Org_Files) - 1) + @"\";
+            image = Strings.Left(sDateiname, Strings.Len(sDateiname) - Strings.Len(m_param_DateiEndung_Org_Files) - 1) + Path.DirectorySeparatorChar;
             GetConfigFiles(ref Col_xml, "tif", m_param_PfadSourceFiles + image);
 
             if (Col_xml.Count > 0)
@@ -267,7 +267,7 @@ public class Common
         foreach (var subdir in subdirs)
         {
             bool fileExists = false;
-            strFolder = m_param_PfadSourceFiles + @"\" + subdir.Name;
+            strFolder = m_param_PfadSourceFiles + Path.DirectorySeparatorChar + subdir.Name;
 
             // Prüfen ob schon file vorhanden ist. Wenn ja dann File nicht kopieren
             foreach (string tiff in Directory.GetFiles(strFolder, "*.tif"))
@@ -307,7 +307,7 @@ public class Common
 
                 if (filecount == 0)
                 {
-                    DirectoryInfo dir = new DirectoryInfo(m_param_PfadSourceFiles + @"\" + subdir.Name);
+                    DirectoryInfo dir = new DirectoryInfo(m_param_PfadSourceFiles + Path.DirectorySeparatorChar + subdir.Name);
                     dir.Delete();
 
                 }
