@@ -64,6 +64,7 @@ public class Common
     {
         string ConfigFile;
 
+        m_CollConfigFiles.Clear();
         GetConfigFiles(ref m_CollConfigFiles, m_Config_DateiEndung, m_Config_Path);
 
         int loopTo = m_CollConfigFiles.Count;
@@ -132,8 +133,9 @@ public class Common
             m_param_PdadTempSourceFiles = xmlDoc.SelectSingleNode("/root/config/PfadTempSourceFiles").InnerText;
             ReadConfig = true;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            LogToBMS?.Invoke("Fehler: ReadConfig: " + ConfigFile + ": " + ex.Message, 3);
             ReadConfig = false;
         }
 
@@ -144,9 +146,19 @@ public class Common
     public void Debug_Write(string text)
     {
         // Hier die Protokolldatei eintragen
-        FileSystem.FileOpen(98, "D:\\edoka\\vitruvdebug.txt", OpenMode.Append);
-        FileSystem.WriteLine(98, text);
-        FileSystem.FileClose(98);
+        try
+        {
+            FileSystem.FileOpen(98, "D:\\edoka\\vitruvdebug.txt", OpenMode.Append);
+            FileSystem.WriteLine(98, text);
+        }
+        catch (Exception)
+        {
+            // Protokoll nur zur Fehlersuche: ohne Protokolldatei läuft die Verarbeitung weiter
+        }
+        finally
+        {
+            FileSystem.FileClose(98);
+        }
     }
 
     private void CopyFilesToLocalSystem()
@@ -157,9 +169,15 @@ public class Common
         if (string.Compare(m_param_RootName, "VITRUV", false) == 0)
         {
             Debug_Write("Vitruv)");
-            Move_Files_to_Localsystem();
-            if (m_param_MitNetUse == 1)
-                makeNetUse(Enum_MapTyp.Loeschen);
+            try
+            {
+                Move_Files_to_Localsystem();
+            }
+            finally
+            {
+                if (m_param_MitNetUse == 1)
+                    makeNetUse(Enum_MapTyp.Loeschen);
+            }
         }
         else
         {
@@ -278,7 +296,7 @@ public class Common
 
             foreach (string xml in Directory.GetFiles(strFolder, "*.xml"))
             {
-                if (File.Exists(m_param_PdadTempSourceFiles + subdir.Name + "_" + Path.GetFileName(xml)))
+                if (File.Exists(m_param_PdadTempSourceFiles + subdir.Name + "_" + Path.GetFileName(xml) + ".ind"))
                     fileExists = true;
             }
 
@@ -326,7 +344,7 @@ public class Common
             while (!FileSystem.EOF(1))
             {
                 FileSystem.Input(1, ref retString);
-                if (Strings.Len(retString) >= 3)
+                if (Strings.Len(retString) >= 3 && Strings.InStr(retString, ";") > 0)
                 {
                     string[] wordChangeString = retString.Split(';');
                     change_col.Add(new WordChange(wordChangeString[0], wordChangeString[1]));
@@ -415,12 +433,16 @@ public class Common
                     File.Move(m_param_PfadSourceFiles + sDokumentName + "." + m_param_DateiEndung_Org_Files, m_param_PfadSourceFiles + sDokumentName + "." + m_param_DateiEndung_ErrorEDKB08_Files);
                     break;
             }
-            if (m_param_MitNetUse == 1)
-                makeNetUse(Enum_MapTyp.Loeschen);
         }
         catch (Exception)
         {
             bresult = false;
+        }
+        finally
+        {
+            // Netzverbindung ggf. wieder abbauen
+            if (m_param_MitNetUse == 1)
+                makeNetUse(Enum_MapTyp.Loeschen);
         }
 
         return bresult;

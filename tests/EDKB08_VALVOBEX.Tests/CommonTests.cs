@@ -59,7 +59,7 @@ public class CommonTests : IDisposable
     }
 
     [Fact]
-    public void StandardMode_CopiesDocumentsAsIndWithWordChangesAndTifPages_ThenRaisesStartVerarbeitungOnce()
+    public void StandardMode_CopiesDocumentsAsIndWithWordChangesAndTifPages_ThenRaisesStartVerarbeitungOncePerCheck()
     {
         WriteConfig("valvobex", "VALVOBEX", Source);
         File.WriteAllText(Cfg + "WordChange.txt", "Kunden Nr;KundenNr\r\nDokument Typ;DokumentTyp\r\n");
@@ -68,8 +68,9 @@ public class CommonTests : IDisposable
         WriteFile(Source + "DOC2.xml", "<Dokument Typ>Brief</Dokument Typ>");
 
         Check();
+        Check();
 
-        Assert.Equal(new[] { Temp }, m_Events);
+        Assert.Equal(new[] { Temp, Temp }, m_Events);
         Assert.Equal("<KundenNr>Müller</KundenNr>", File.ReadAllText(Temp + "DOC1.IND", Encoding.Latin1));
         Assert.Equal("<DokumentTyp>Brief</DokumentTyp>", File.ReadAllText(Temp + "DOC2.IND"));
         Assert.True(File.Exists(Temp + "p1.tif"));
@@ -77,13 +78,15 @@ public class CommonTests : IDisposable
     }
 
     [Fact]
-    public void VitruvMode_MovesTifAndXmlOutOfEachDeliveryFolder_UnlessOneIsAlreadyInTemp()
+    public void VitruvMode_MovesTifAndXmlOutOfEachDeliveryFolder_UnlessOneIsAlreadyInTempUnderItsMovedName()
     {
         WriteConfig("vitruv", "VITRUV", Source);
         WriteFile(Source + "B1" + Sep + "s1.tif", "tif");
         WriteFile(Source + "B1" + Sep + "idx.xml", "<idx/>");
         WriteFile(Source + "B2" + Sep + "s2.tif", "tif");
         WriteFile(Temp + "s2.tif", "schon da");
+        WriteFile(Source + "B3" + Sep + "idx.xml", "<neu/>");
+        WriteFile(Temp + "B3_idx.xml.ind", "<alt/>");
 
         Check();
 
@@ -92,6 +95,8 @@ public class CommonTests : IDisposable
         Assert.False(Directory.Exists(Source + "B1"));
         Assert.True(File.Exists(Source + "B2" + Sep + "s2.tif"));
         Assert.Equal("schon da", File.ReadAllText(Temp + "s2.tif"));
+        Assert.True(File.Exists(Source + "B3" + Sep + "idx.xml"));
+        Assert.Equal("<alt/>", File.ReadAllText(Temp + "B3_idx.xml.ind"));
         Assert.Empty(m_Events);
         Assert.Empty(m_Log);
     }
@@ -168,7 +173,7 @@ public class CommonTests : IDisposable
     }
 
     [Fact]
-    public void ConfigMissingAnElement_IsSkippedWithoutLog_AndTheNextConfigIsProcessed()
+    public void ConfigMissingAnElement_IsSkippedAndReported_AndTheNextConfigIsProcessed()
     {
         WriteConfig("a_unvollstaendig", "VALVOBEX", m_Root + "in2" + Sep, "PfadTempSourceFiles");
         WriteConfig("b_valvobex", "VALVOBEX", Source);
@@ -180,6 +185,6 @@ public class CommonTests : IDisposable
 
         Assert.Equal(new[] { Temp }, m_Events);
         Assert.Equal(new[] { Temp + "DOC1.IND" }, Directory.GetFiles(Temp, "*.IND"));
-        Assert.Empty(m_Log);
+        Assert.StartsWith("Fehler: ReadConfig: " + Cfg + "a_unvollstaendig.cfg: ", Assert.Single(m_Log));
     }
 }
