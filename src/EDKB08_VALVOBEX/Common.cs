@@ -26,7 +26,7 @@ public class Common
     private string m_param_DateiEndung_OK_Files;
     private string m_param_DateiEndung_Error_Files;
     private string m_param_DateiEndung_ErrorEDKB08_Files;
-    private string m_param_PdadTempSourceFiles;
+    private string m_param_PfadTempSourceFiles;
     private bool m_error;
     private Collection m_CollConfigFiles;
     private bool m_DokToInit;
@@ -130,7 +130,7 @@ public class Common
             m_param_DateiEndung_OK_Files = xmlDoc.SelectSingleNode("/root/config/DateiEndung_OK_Files").InnerText;
             m_param_DateiEndung_Error_Files = xmlDoc.SelectSingleNode("/root/config/DateiEndung_Error_Files").InnerText;
             m_param_DateiEndung_ErrorEDKB08_Files = xmlDoc.SelectSingleNode("/root/config/DateiEndung_ErrorEDKB08_Files").InnerText;
-            m_param_PdadTempSourceFiles = xmlDoc.SelectSingleNode("/root/config/PfadTempSourceFiles").InnerText;
+            m_param_PfadTempSourceFiles = xmlDoc.SelectSingleNode("/root/config/PfadTempSourceFiles").InnerText;
             ReadConfig = true;
         }
         catch (Exception ex)
@@ -188,14 +188,14 @@ public class Common
             int loopTo = Col_Data.Count;
             for (int i = 1; i <= loopTo; i++)
             {
-                copySourceFiles(m_param_PfadSourceFiles, m_param_PdadTempSourceFiles, Conversions.ToString(Col_Data[i]));
+                copySourceFiles(m_param_PfadSourceFiles, m_param_PfadTempSourceFiles, Conversions.ToString(Col_Data[i]));
                 m_DokToInit = true;
             }
 
             Col_Data = null;
 
             if (m_DokToInit)
-                StartVerarbeitung?.Invoke(m_param_PdadTempSourceFiles);
+                StartVerarbeitung?.Invoke(m_param_PfadTempSourceFiles);
             if (m_param_MitNetUse == 1)
                 makeNetUse(Enum_MapTyp.Loeschen);
         }
@@ -290,13 +290,13 @@ public class Common
             // Prüfen ob schon file vorhanden ist. Wenn ja dann File nicht kopieren
             foreach (string tiff in Directory.GetFiles(strFolder, "*.tif"))
             {
-                if (File.Exists(m_param_PdadTempSourceFiles + Path.GetFileName(tiff)))
+                if (File.Exists(m_param_PfadTempSourceFiles + Path.GetFileName(tiff)))
                     fileExists = true;
             }
 
             foreach (string xml in Directory.GetFiles(strFolder, "*.xml"))
             {
-                if (File.Exists(m_param_PdadTempSourceFiles + subdir.Name + "_" + Path.GetFileName(xml) + ".ind"))
+                if (File.Exists(m_param_PfadTempSourceFiles + subdir.Name + "_" + Path.GetFileName(xml) + ".ind"))
                     fileExists = true;
             }
 
@@ -305,12 +305,12 @@ public class Common
                 // ist kein filename vorhanden dann file verschieben
                 foreach (string tiff in Directory.GetFiles(strFolder, "*.tif"))
                 {
-                    File.Move(tiff, m_param_PdadTempSourceFiles + Path.GetFileName(tiff));
+                    File.Move(tiff, m_param_PfadTempSourceFiles + Path.GetFileName(tiff));
                 }
 
                 foreach (string xml in Directory.GetFiles(strFolder, "*.xml"))
                 {
-                    File.Move(xml, m_param_PdadTempSourceFiles + subdir.Name + "_" + Path.GetFileName(xml) + ".ind");
+                    File.Move(xml, m_param_PfadTempSourceFiles + subdir.Name + "_" + Path.GetFileName(xml) + ".ind");
                 }
 
                 System.Threading.Thread.Sleep(2000);
