@@ -70,7 +70,7 @@ public class Common
         int loopTo = m_CollConfigFiles.Count;
         for (int i = 1; i <= loopTo; i++)
         {
-            ConfigFile = Conversions.ToString(Operators.AddObject(m_Config_Path, m_CollConfigFiles[i]));
+            ConfigFile = m_Config_Path + m_CollConfigFiles[i];
             if (ReadConfig(ConfigFile))
                 CopyFilesToLocalSystem();
         }
@@ -123,7 +123,7 @@ public class Common
             m_param_MitNetUse = Conversions.ToInteger(xmlDoc.SelectSingleNode("/root/config/MitNetUse").InnerText);
             m_param_NetUseParameter = xmlDoc.SelectSingleNode("/root/config/NetUseParameter").InnerText;
             m_param_PfadSourceFiles = xmlDoc.SelectSingleNode("/root/config/PfadSourceFiles").InnerText;
-            m_param_NetUseNT = Conversions.ToInteger(Conversion.Int((object)xmlDoc.SelectSingleNode("/root/config/NetUseNT").InnerText));
+            m_param_NetUseNT = Conversions.ToInteger(Conversion.Int(xmlDoc.SelectSingleNode("/root/config/NetUseNT").InnerText));
             m_param_NetUseUser = xmlDoc.SelectSingleNode("/root/config/NetUseUser").InnerText;
             m_param_NetUsePW = xmlDoc.SelectSingleNode("/root/config/NetUsePW").InnerText;
             m_param_DateiEndung_Org_Files = xmlDoc.SelectSingleNode("/root/config/DateiEndung_Org_Files").InnerText;
@@ -263,7 +263,7 @@ public class Common
                     DivFnk.Create_Folders(sZielPfad);
             int loopTo = Col_xml.Count;
             for (int i = 1; i <= loopTo; i++)
-                File.Copy(Conversions.ToString(Operators.AddObject(sPfad + image, Col_xml[i])), Conversions.ToString(Operators.AddObject(sZielPfad, Col_xml[i])), true);
+                File.Copy(sPfad + image + Col_xml[i], sZielPfad + Col_xml[i], true);
             Col_xml = null;
         }
         catch (Exception ex)
@@ -414,7 +414,7 @@ public class Common
             // File vorhanden ?
             if (!File.Exists(m_param_PfadSourceFiles + sDokumentName + "." + m_param_DateiEndung_Org_Files))
             {
-                LogToBMS?.Invoke(("Fehler: Kann Datei nicht Finden"), 3);
+                LogToBMS?.Invoke("Fehler: Kann Datei nicht Finden", 3);
                 bresult = false;
                 return bresult;
             }
