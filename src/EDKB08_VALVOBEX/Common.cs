@@ -67,8 +67,7 @@ public class Common
         m_CollConfigFiles.Clear();
         GetConfigFiles(ref m_CollConfigFiles, m_Config_DateiEndung, m_Config_Path);
 
-        int loopTo = m_CollConfigFiles.Count;
-        for (int i = 1; i <= loopTo; i++)
+        for (int i = 1; i <= m_CollConfigFiles.Count; i++)
         {
             ConfigFile = m_Config_Path + m_CollConfigFiles[i];
             if (ReadConfig(ConfigFile))
@@ -185,14 +184,11 @@ public class Common
             var Col_Data = new Collection();
 
             GetConfigFiles(ref Col_Data, m_param_DateiEndung_Org_Files, m_param_PfadSourceFiles);
-            int loopTo = Col_Data.Count;
-            for (int i = 1; i <= loopTo; i++)
+            for (int i = 1; i <= Col_Data.Count; i++)
             {
                 copySourceFiles(m_param_PfadSourceFiles, m_param_PfadTempSourceFiles, Conversions.ToString(Col_Data[i]));
                 m_DokToInit = true;
             }
-
-            Col_Data = null;
 
             if (m_DokToInit)
                 StartVerarbeitung?.Invoke(m_param_PfadTempSourceFiles);
@@ -261,10 +257,8 @@ public class Common
             if (Col_xml.Count > 0)
                 if (!DivFnk.FolderExist(sZielPfad))
                     DivFnk.Create_Folders(sZielPfad);
-            int loopTo = Col_xml.Count;
-            for (int i = 1; i <= loopTo; i++)
+            for (int i = 1; i <= Col_xml.Count; i++)
                 File.Copy(sPfad + image + Col_xml[i], sZielPfad + Col_xml[i], true);
-            Col_xml = null;
         }
         catch (Exception ex)
         {
@@ -375,11 +369,9 @@ public class Common
             oReader = new StreamReader(sOrgFile, Encoding.GetEncoding("ISO-8859-1"));
             s = oReader.ReadToEnd();
             oReader.Close();
-            int to1;
-            var loopTo = col_change.Count;
-            for (to1 = 1; to1 <= loopTo; to1++)
+            for (int i = 1; i <= col_change.Count; i++)
             {
-                var ch = (WordChange)col_change[to1];
+                var ch = (WordChange)col_change[i];
                 s = s.Replace(ch.SourceString, ch.TargetString);
             }
 
@@ -487,8 +479,7 @@ internal static class DivFnk
 
         lev[index] = s;
 
-        int loopTo = index;
-        for (int i = 0; i <= loopTo; i++)
+        for (int i = 0; i <= index; i++)
         {
             if (string.Compare(dirpath, "", false) != 0)
                 dirpath += @"\";
